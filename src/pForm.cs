@@ -30,7 +30,7 @@ namespace Patcher
         internal bool Paused => PreviewMode ? previewPaused : FileDownloader.IsPaused;
         internal bool? ServerOnline => FreshSnapshot() ? snapshot.Online : (bool?)null;
         internal int? PlayerCount => FreshSnapshot() ? snapshot.Players : (int?)null;
-        internal WorldSnapshot WorldStatus(bool old) => FreshSnapshot() ? (old ? snapshot.PriviVex : snapshot.BelraNo) : null;
+        internal WorldSnapshot WorldStatus(bool old) => FreshSnapshot() ? (old ? snapshot.OldPirates : snapshot.NewPirates) : null;
         internal void SetPreviewSnapshot(ServerSnapshot value)
         {
             // Only preview mode may inject a snapshot.

@@ -24,6 +24,14 @@ namespace Patcher.Source_files
 
         private static void BackgroundWorkerDoWork(object sender, DoWorkEventArgs e)
         {
+            OpenPatchList().Close();
+        }
+
+        /// <summary>
+        /// GETs the patch list and returns the 2xx response for its body to be read.
+        /// </summary>
+        internal static HttpWebResponse OpenPatchList()
+        {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Globals.PatchServerURL), Globals.PatchlistName));
             request.Method = "GET";
             request.Timeout = 60000;
@@ -32,11 +40,13 @@ namespace Patcher.Source_files
             // With redirects off, a 3xx reply comes back as a response and is rejected by the
             // status check below.
             request.AllowAutoRedirect = false;
-            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            if ((int)response.StatusCode < 200 || (int)response.StatusCode >= 300)
             {
-                if ((int)response.StatusCode < 200 || (int)response.StatusCode >= 300)
-                    throw new WebException("A frissítési szerver HTTP " + (int)response.StatusCode + " választ adott.");
+                response.Close();
+                throw new WebException("A frissítési szerver HTTP " + (int)response.StatusCode + " választ adott.");
             }
+            return response;
         }
 
         private static void BackgroundWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

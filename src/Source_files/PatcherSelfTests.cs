@@ -229,6 +229,15 @@ namespace Patcher.Source_files {
         public WorldSnapshot OldPirates;
     }
 
+    /// <summary>
+    /// One world of the worlds form. Online null means the state is unknown, and then Players is
+    /// null too.
+    /// </summary>
+    sealed class WorldSnapshot {
+        public bool? Online;
+        public int? Players;
+    }
+
     internal sealed class ServerStatusService : IDisposable {
         private bool busy;
         private bool disposed;
