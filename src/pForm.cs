@@ -18,6 +18,7 @@ namespace Patcher
         readonly PatcherOptions options;
         internal readonly PatcherMusic Music;
         readonly Timer refreshTimer;
+        readonly ServerStatusService statusService;
         ServerSnapshot snapshot;
         int revision;
         Point dragMouse, dragWindow; bool previewPaused;
@@ -86,6 +87,8 @@ namespace Patcher
                 Start.Enabled = true; Config.Enabled = true; Verify.Enabled = true;
             }
             Music = new PatcherMusic(preview);
+            // A failed refresh keeps the last status, which turns unknown once it is 120 s old.
+            if (!preview) statusService = new ServerStatusService(options.ServerStatusUrl, value => { if (value != null) snapshot = value; View.Invalidate(); });
             refreshTimer = new Timer { Interval = 100 };
             refreshTimer.Tick += delegate {
                 // Repaints everything only when some UiState has changed. Outside preview, the
@@ -94,6 +97,7 @@ namespace Patcher
                 if (current != lastRevision) { lastRevision = current; View.Invalidate(); }
                 Music.Tick();
                 if (!PreviewMode) View.Invalidate(View.MusicRectangle);
+                if (statusService != null && DateTime.UtcNow >= nextStatus) { nextStatus = DateTime.UtcNow.AddSeconds(options.StatusRefreshSeconds); statusService.Refresh(); }
             };
             refreshTimer.Start();
             Shown += HandleShown; FormClosing += HandleClosing;
@@ -204,6 +208,7 @@ namespace Patcher
             {
                 if (refreshTimer != null) refreshTimer.Dispose();
                 if (Music != null) Music.Dispose();
+                if (statusService != null) statusService.Dispose();
                 // Clears the global only while it still points at this form, so a newer form is
                 // not unset.
                 if (ReferenceEquals(Globals.pForm, this)) Globals.pForm = null;

@@ -154,6 +154,29 @@ namespace Patcher.Controls
             Button(g, "start", "", 34);
             Write(g, form.Start.Text.Length == 0 ? Theme.T("start") : form.Start.Text, Theme.R("start_label"), 34,
                 EnabledAction("start") ? Ink : Dim(Ink), StringAlignment.Center, true);
+            Write(g, WorldStatus(), Theme.R("footer_note"), 16, Ink, StringAlignment.Far);
+        }
+
+        /// <summary>
+        /// Each world's state, or the single state of a snapshot in the flat form, which has no
+        /// worlds.
+        /// </summary>
+        private string WorldStatus()
+        {
+            if (form.ServerOnline.HasValue && form.WorldStatus(true) == null)
+                return Describe(form.ServerOnline, form.PlayerCount);
+            WorldSnapshot old = form.WorldStatus(true), young = form.WorldStatus(false);
+            return Theme.T("world_old") + ": " + Describe(old?.Online, old?.Players) + "   ·   " + Theme.T("world_new") + ": " + Describe(young?.Online, young?.Players);
+        }
+
+        /// <summary>
+        /// Online with its player count where one is known, offline, or unknown.
+        /// </summary>
+        private string Describe(bool? online, int? players)
+        {
+            if (!online.HasValue) return Theme.T("unknown");
+            if (!online.Value) return Theme.T("offline");
+            return players.HasValue ? Theme.T("online") + ", " + string.Format(Theme.T("players"), players.Value) : Theme.T("online");
         }
 
         private static Color Dim(Color color)
