@@ -145,9 +145,9 @@ namespace Patcher.Controls
             using (var track = new SolidBrush(Color.FromArgb(150, 8, 16, 28))) g.FillRectangle(track, bar);
             using (var fill = new SolidBrush(Gold)) g.FillRectangle(fill, bar.X, bar.Y, bar.Width * form.completeProgress.Value / 100, bar.Height);
             Write(g, form.completeProgressText.Text, bar, 14, Ink, StringAlignment.Center, true);
-            Write(g, Theme.T("download") + " " + form.DownloadedValue.Text, Theme.R("download"), 16, Ink);
-            Write(g, Theme.T("speed") + " " + form.SpeedValue.Text, Theme.R("speed"), 16, Ink);
-            Write(g, Theme.T("eta") + " " + form.EtaValue.Text, Theme.R("eta"), 16, Ink);
+            Write(g, Theme.T("download") + " " + form.DownloadedValue.Text, Theme.R("download"), 13, Ink);
+            Write(g, Theme.T("speed") + " " + form.SpeedValue.Text, Theme.R("speed"), 13, Ink);
+            Write(g, Theme.T("eta") + " " + form.EtaValue.Text, Theme.R("eta"), 13, Ink);
             Button(g, "pause", "", 20);
             DrawPause(g);
             Button(g, "bottom_settings", "≡", 30);
