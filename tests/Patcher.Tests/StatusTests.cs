@@ -1,8 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using System.Windows.Forms;
 using Patcher.Source_files;
 using Xunit;
 
@@ -26,12 +23,7 @@ namespace Patcher.Tests
             File.WriteAllText(Options, "{ \"ServerStatusUrl\": \"https://patch.example/r2-patcher-status.php\" }");
             using (var form = new pForm())
             {
-                var clock = Stopwatch.StartNew();
-                while (form.WorldStatus(true) == null && clock.Elapsed.TotalSeconds < 30)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                UpdateTests.Until(() => form.WorldStatus(true) != null, 30);
                 // As stubs/status.json answers.
                 Assert.True(form.WorldStatus(true).Online);
                 Assert.Equal(7, form.WorldStatus(true).Players);

@@ -27,7 +27,7 @@ namespace Patcher.Tests
         /// <summary>
         /// Pumps messages until the condition holds; fails after the timeout.
         /// </summary>
-        static void Until(Func<bool> condition, int seconds = 120)
+        internal static void Until(Func<bool> condition, int seconds = 120)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
