@@ -163,9 +163,9 @@ namespace Patcher.Controls
         /// </summary>
         private string WorldStatus()
         {
-            if (form.ServerOnline.HasValue && form.WorldStatus(true) == null)
-                return Describe(form.ServerOnline, form.PlayerCount);
             WorldSnapshot old = form.WorldStatus(true), young = form.WorldStatus(false);
+            if (old == null && form.ServerOnline.HasValue)
+                return Describe(form.ServerOnline, form.PlayerCount);
             return Theme.T("world_old") + ": " + Describe(old?.Online, old?.Players) + "   ·   " + Theme.T("world_new") + ": " + Describe(young?.Online, young?.Players);
         }
 
