@@ -152,7 +152,7 @@ namespace Patcher.Controls
             DrawPause(g);
             Button(g, "bottom_settings", "≡", 30);
             Button(g, "start", "", 34);
-            Write(g, form.Start.Text.Length == 0 ? Theme.T("start") : form.Start.Text, Theme.R("start_label"), 34,
+            Write(g, Theme.T("start"), Theme.R("start_label"), 34,
                 EnabledAction("start") ? Ink : Dim(Ink), StringAlignment.Center, true);
             Write(g, WorldStatus(), Theme.R("footer_note"), 16, Ink, StringAlignment.Far);
         }

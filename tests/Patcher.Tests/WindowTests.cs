@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -78,6 +80,20 @@ namespace Patcher.Tests
                 Assert.False(form.View.EnabledAction("pause"));
         }
 
+        /// <summary>
+        /// The start button's label as the canvas draws it, in PNG bytes.
+        /// </summary>
+        static byte[] StartLabel(pForm form)
+        {
+            using (Bitmap image = form.View.RenderPreview(Controls.HarborTheme.DesignWidth))
+            using (Bitmap label = image.Clone(form.View.Theme.R("start_label"), image.PixelFormat))
+            using (var png = new MemoryStream())
+            {
+                label.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
+
         [Fact]
         public void FlagsSwitchLanguageRedrawTheStatusAndSaveTheChoice()
         {
@@ -87,8 +103,13 @@ namespace Patcher.Tests
                 try
                 {
                     Common.ChangeStatus("CHECKCOMPLETE");
+                    Common.EnableStart();
                     form.Activate("en");
                     Assert.Equal("The game is up to date.", form.Status.Text);
+                    // The start label follows the switch as if the check had just finished in English.
+                    byte[] shown = StartLabel(form);
+                    Common.EnableStart();
+                    Assert.Equal(StartLabel(form), shown);
                     Assert.Equal("START", form.View.Theme.T("start"));
                     Assert.Equal("en", File.ReadAllText(saved));
                     Texts.SetTemporaryLanguage(PatcherLanguage.Hungarian);
