@@ -106,6 +106,8 @@ namespace Patcher.Source_files
             Globals.PatchFile file = Globals.OutdatedFiles[currentIndex];
             Common.EnsureDirectoryWritable(Path.GetDirectoryName(file.FullName));
 
+            // Bytes a partial file already holds; the speed counts only what this session fetches.
+            long resumedBytes = File.Exists(file.FullName + ".download") ? new FileInfo(file.FullName + ".download").Length : 0;
             worker = new BackgroundWorker();
             worker.WorkerReportsProgress = true;
             worker.DoWork += delegate(object sender, DoWorkEventArgs e)
@@ -130,7 +132,7 @@ namespace Patcher.Source_files
                 // Overall bytes, e.g. CompleteSize 100 MB + 40 MB of finished files + 10 MB of
                 // this file gives 150 MB.
                 long totalBytes = Globals.CompleteSize + completedDownloadBytes + currentBytes;
-                double speed = currentBytes / Math.Max(0.01, clock.Elapsed.TotalSeconds) / 1024;
+                double speed = Math.Max(0, currentBytes - resumedBytes) / Math.Max(0.01, clock.Elapsed.TotalSeconds) / 1024;
                 Common.ChangeStatus("DOWNLOADFILE", file.RelativeName, Computer.ComputeDownloadSize(currentBytes).ToString("0.00") + " MB ", Computer.ComputeDownloadSize(file.Size).ToString("0.00") + " MB");
                 Common.UpdateCompleteProgress(Computer.Compute(totalBytes));
                 Common.UpdateCurrentProgress((int)(file.Size == 0 ? 100 : currentBytes * 100 / file.Size), speed);
@@ -159,6 +161,8 @@ namespace Patcher.Source_files
                     IsPaused = true;
                     Common.ChangeStatus("PAUSED");
                     MessageBox.Show(Texts.GetText("DOWNLOADERROR", file.RelativeName, e.Error == null ? "Megszakítva" : Common.GetDetailedExceptionMessage(e.Error)) + "\n\nA részleges letöltés megmaradt. A folytatás gombbal újrapróbálható.", "Patcher");
+                    // Closed only after the message has read its HTTP code, to free the connection.
+                    if (e.Error is WebException web && web.Response != null) web.Response.Close();
                     return;
                 }
                 try
@@ -289,6 +293,8 @@ namespace Patcher.Source_files
                         throw;
                     if (++attempts > 5)
                         throw;
+                    // An error status's response keeps its pooled connection until it is closed.
+                    if (exception is WebException web && web.Response != null) web.Response.Close();
                     // Waits min(100, 5*2^attempts) steps of 100 ms: 1 s, 2 s, 4 s, 8 s, then 10 s.
                     // Cancellation is checked at every step.
                     for (int waitedMilliseconds = 0; waitedMilliseconds < Math.Min(100, 5 * (1 << attempts)); waitedMilliseconds++)
