@@ -65,10 +65,10 @@ namespace Patcher
             // The design size is 1672×941. Scale is the smallest of the saved width ratio and what
             // fits the working area with 24×32 pixels of margin. Example: a width setting of 1672
             // on a 1366×728 area gives min(1, 0.803, 0.740) = 0.740, so 1237×696.
-            float scale = Math.Min(options.WindowWidth / 1672f, Math.Min((area.Width - 24) / 1672f, (area.Height - 32) / 941f));
+            float scale = Math.Min(options.WindowWidth / (float)HarborTheme.DesignWidth, Math.Min((area.Width - 24) / (float)HarborTheme.DesignWidth, (area.Height - 32) / (float)HarborTheme.DesignHeight));
             // Scale never drops below 0.35, even if the window then overflows the screen.
             scale = Math.Max(0.35f, scale);
-            ClientSize = new Size((int)Math.Round(1672 * scale), (int)Math.Round(941 * scale));
+            ClientSize = new Size((int)Math.Round(HarborTheme.DesignWidth * scale), (int)Math.Round(HarborTheme.DesignHeight * scale));
             Location = new Point(area.X + (area.Width - Width) / 2, area.Y + (area.Height - Height) / 2);
             View = new HarborCanvas(this)
             {

@@ -277,7 +277,7 @@ namespace Patcher.Source_files
         public static bool IsGameRunning()
         {
             // A process with either name counts as the game running.
-            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension("R2 - PriviVex.exe")).Any() ||
+            return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Globals.BinaryName)).Any() ||
                    Process.GetProcessesByName("R2").Any();
         }
 

@@ -16,7 +16,7 @@ namespace Patcher.Source_files
         /// <summary>
         /// The longest patch list accepted, in characters.
         /// </summary>
-        private const int MaximumLength = 4 * 1024 * 1024;
+        internal const int MaximumLength = 4 * 1024 * 1024;
 
         /// <summary>
         /// All or nothing: on any failure Globals.Files is cleared again before the exception goes

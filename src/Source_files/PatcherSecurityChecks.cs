@@ -67,7 +67,7 @@ namespace Patcher.Source_files
             check("oversized and empty manifest rejected", () =>
             {
                 Reject(() => ListDownloader.ParseManifest(""));
-                Reject(() => ListDownloader.ParseManifest(new string('x', 4 * 1024 * 1024 + 1)));
+                Reject(() => ListDownloader.ParseManifest(new string('x', ListDownloader.MaximumLength + 1)));
                 // A size of long.MaxValue must be rejected.
                 Reject(() => ListDownloader.ParseManifest("pack/a|" + new string('a', 64) + "|9223372036854775807"));
             });

@@ -7,6 +7,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using Patcher.Controls;
 
 namespace Patcher.Source_files {
     /// <summary>
@@ -160,10 +161,10 @@ namespace Patcher.Source_files {
                     Patcher.Controls.HarborCanvas view = form.View;
                     Check("player counter removed", delegate() { Assert(!view.Theme.Layout.ContainsKey("server") && view.Theme.Layout.ContainsKey("music_slider"), "Player counter remains."); });
                     Check("embedded artwork and layout", delegate() {
-                        Assert(view.Theme.Background.Width == 1672 && view.Theme.Background.Height == 941, "Wrong skin canvas.");
+                        Assert(view.Theme.Background.Width == HarborTheme.DesignWidth && view.Theme.Background.Height == HarborTheme.DesignHeight, "Wrong skin canvas.");
                         // Each area is x, y, width, height and must fit the 1672 x 941 canvas. An
                         // area at x 1600 with width 72 fits, and width 73 does not.
-                        foreach (KeyValuePair<string, int[]> area in view.Theme.Layout) { int[] b = area.Value; Assert(b.Length == 4 && b[0] >= 0 && b[1] >= 0 && b[2] > 0 && b[3] > 0 && b[0] + b[2] <= 1672 && b[1] + b[3] <= 941, "Out-of-canvas area: " + area.Key); }
+                        foreach (KeyValuePair<string, int[]> area in view.Theme.Layout) { int[] b = area.Value; Assert(b.Length == 4 && b[0] >= 0 && b[1] >= 0 && b[2] > 0 && b[3] > 0 && b[0] + b[2] <= HarborTheme.DesignWidth && b[1] + b[3] <= HarborTheme.DesignHeight, "Out-of-canvas area: " + area.Key); }
                     });
                     foreach (PatcherLanguage language in new[] { PatcherLanguage.Hungarian, PatcherLanguage.English }) {
                         // The language is switched before the checks, so Notes and T return text
