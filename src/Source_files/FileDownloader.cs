@@ -135,7 +135,7 @@ namespace Patcher.Source_files
                 double speed = Math.Max(0, currentBytes - resumedBytes) / Math.Max(0.01, clock.Elapsed.TotalSeconds) / 1024;
                 Common.ChangeStatus("DOWNLOADFILE", file.RelativeName, Computer.ComputeDownloadSize(currentBytes).ToString("0.00") + " MB ", Computer.ComputeDownloadSize(file.Size).ToString("0.00") + " MB");
                 Common.UpdateCompleteProgress(Computer.Compute(totalBytes));
-                Common.UpdateCurrentProgress((int)(file.Size == 0 ? 100 : currentBytes * 100 / file.Size), speed);
+                Common.UpdateCurrentProgress(file.Size == 0 ? 100 : currentBytes * 100 / file.Size, speed);
                 Common.UpdateTransferDetails(totalBytes, Globals.FullSize, speed);
             };
             worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)

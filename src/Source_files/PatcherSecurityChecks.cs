@@ -35,12 +35,11 @@ namespace Patcher.Source_files
 
         internal static void Run(Action<String, Action> check)
         {
-            foreach (string raw in new[] { "pack/../x", "pack/./x", "pack//x", "pack/NUL.bin",
+            foreach (string path in new[] { "pack/../x", "pack/./x", "pack//x", "pack/NUL.bin",
                 "pack/con.txt", "pack/COM1", "pack/x.", "pack/x /y", "pack/x?y", "pack/x\u0001y" })
             {
-                string path = raw;
                 // The control character is replaced in the check name so it stays printable.
-                check("reject unsafe path " + raw.Replace('\u0001', '_'), () => Reject(() => Common.GetSafeLocalPath(path)));
+                check("reject unsafe path " + path.Replace('\u0001', '_'), () => Reject(() => Common.GetSafeLocalPath(path)));
             }
             check("Unicode paths and escaped download URI", () =>
             {
@@ -77,9 +76,8 @@ namespace Patcher.Source_files
                 // the last byte index, 15. The others test a wrong start, an end at the total, a
                 // wrong total, a non-bytes unit and a negative end.
                 Need(FileDownloader.ValidateRange("bytes 8-15/24", 8, 24) == 15, "Valid range rejected.");
-                foreach (string raw in new[] { "bytes 0-15/24", "bytes 8-24/24", "bytes 8-15/25", "other", "bytes 8--1/24" })
+                foreach (string bad in new[] { "bytes 0-15/24", "bytes 8-24/24", "bytes 8-15/25", "other", "bytes 8--1/24" })
                 {
-                    string bad = raw;
                     Reject(() => FileDownloader.ValidateRange(bad, 8, 24));
                 }
             });

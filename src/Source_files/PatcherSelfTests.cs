@@ -136,7 +136,7 @@ namespace Patcher.Source_files {
                 });
                 // Security checks report through the same Check, so their failures add to the same
                 // total.
-                PatcherSecurityChecks.Run(new Action<string, Action>(Check));
+                PatcherSecurityChecks.Run(Check);
                 using (pForm form = new pForm(true)) {
                     Check("native MP3 decoding at zero output volume", delegate() { PatcherMusic.VerifyNativeDecoder(folder); });
                     Check("music preferences persist independently of the game", delegate() {
@@ -177,7 +177,6 @@ namespace Patcher.Source_files {
                             Assert(t.Contains("dungeon") && t.Contains("NewPirates") && t.Contains("pet"), "New announcement missing.");
                             Assert(!t.ToLowerInvariant().Contains("cube") && !t.Contains("500 MB") && !t.Contains("questford") && !t.Contains("translations restored") && !t.Contains("Petikonok") && !t.Contains("inventory icons"), "Technical release notes retained.");
                             Assert(view.Theme.T("date").Contains("2026"), "Missing release date.");
-                            Assert(true, "Incorrect existing patch-notes link.");
                             Assert(view.Theme.T("start") != "start", "Missing translation.");
                         });
                         foreach (string tab in new[] { "home", "settings", "support" }) {
@@ -306,13 +305,12 @@ namespace Patcher.Source_files {
                 if (!DateTimeOffset.TryParse(Convert.ToString(result["updated_at"]), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out when)) throw new System.IO.InvalidDataException("Invalid timestamp.");
                 // Accepts a timestamp up to 120 s old or up to 60 s ahead of the local clock. A
                 // timestamp 90 s old passes, 150 s old fails, and 70 s in the future fails.
-                TimeSpan age = DateTimeOffset.UtcNow - when; double seconds = age.TotalSeconds; if (seconds > 120 || seconds < -60) throw new System.IO.InvalidDataException("World status is stale.");
+                double seconds = (DateTimeOffset.UtcNow - when).TotalSeconds; if (seconds > 120 || seconds < -60) throw new System.IO.InvalidDataException("World status is stale.");
                 WorldSnapshot newPirates = ParseWorld(worlds, "newpirates"), oldPirates = ParseWorld(worlds, "oldpirates");
                 // The server counts as online if either world is online. Players is a sum only
                 // when both counts are known, so 12 + 0 gives 12, and one unknown count gives
                 // null.
-                ServerSnapshot snapshot = new ServerSnapshot { NewPirates = newPirates, OldPirates = oldPirates, ReceivedUtc = when.UtcDateTime, Online = newPirates.Online == true || oldPirates.Online == true, Players = newPirates.Players.HasValue && oldPirates.Players.HasValue ? newPirates.Players.Value + oldPirates.Players.Value : (int?)null };
-                return snapshot;
+                return new ServerSnapshot { NewPirates = newPirates, OldPirates = oldPirates, ReceivedUtc = when.UtcDateTime, Online = newPirates.Online == true || oldPirates.Online == true, Players = newPirates.Players.HasValue && oldPirates.Players.HasValue ? newPirates.Players.Value + oldPirates.Players.Value : (int?)null };
             }
             if (result == null || !result.TryGetValue("online", out raw) || !(raw is bool)) throw new System.IO.InvalidDataException("Status JSON requires a boolean online field.");
             ServerSnapshot status = new ServerSnapshot { Online = (bool)raw, ReceivedUtc = DateTime.UtcNow };
@@ -328,7 +326,7 @@ namespace Patcher.Source_files {
             if (result.TryGetValue("updated_at", out raw) && raw != null) {
                 DateTimeOffset updated;
                 if (!DateTimeOffset.TryParse(Convert.ToString(raw), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out updated)) throw new System.IO.InvalidDataException("Invalid status timestamp.");
-                TimeSpan age = DateTimeOffset.UtcNow - updated; double seconds = age.TotalSeconds;
+                double seconds = (DateTimeOffset.UtcNow - updated).TotalSeconds;
                 if (seconds > 120 || seconds < -60) throw new System.IO.InvalidDataException("Status timestamp is stale or in the future.");
             }
             return status;
