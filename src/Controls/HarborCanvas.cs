@@ -163,10 +163,10 @@ namespace Patcher.Controls
         /// </summary>
         private string WorldStatus()
         {
-            WorldSnapshot old = form.WorldStatus(true), young = form.WorldStatus(false);
-            if (old == null && form.ServerOnline.HasValue)
+            WorldSnapshot oldWorld = form.WorldStatus(true), newWorld = form.WorldStatus(false);
+            if (oldWorld == null && form.ServerOnline.HasValue)
                 return Describe(form.ServerOnline, form.PlayerCount);
-            return Theme.T("world_old") + ": " + Describe(old?.Online, old?.Players) + "   ·   " + Theme.T("world_new") + ": " + Describe(young?.Online, young?.Players);
+            return Theme.T("world_old") + ": " + Describe(oldWorld?.Online, oldWorld?.Players) + "   ·   " + Theme.T("world_new") + ": " + Describe(newWorld?.Online, newWorld?.Players);
         }
 
         /// <summary>

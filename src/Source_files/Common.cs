@@ -181,13 +181,13 @@ namespace Patcher.Source_files
             // Each component is escaped on its own, so '/' stays a separator while characters such
             // as space, '#', '%' and '?' are escaped.
             string encoded = string.Join("/", relative.Split('/').Select(Uri.EscapeDataString));
-            Uri base_ = new Uri("https://alvavex.hu/patch/", UriKind.Absolute);
-            Uri uri = new Uri(base_, encoded);
+            Uri patchRoot = new Uri("https://alvavex.hu/patch/", UriKind.Absolute);
+            Uri uri = new Uri(patchRoot, encoded);
             // The resolved URI must still be HTTPS, on the same host and port, without user info,
             // and under the patch path.
             if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
-                !string.Equals(uri.Authority, base_.Authority, StringComparison.OrdinalIgnoreCase) || !string.IsNullOrEmpty(uri.UserInfo) ||
-                !uri.AbsolutePath.StartsWith(base_.AbsolutePath, StringComparison.Ordinal))
+                !string.Equals(uri.Authority, patchRoot.Authority, StringComparison.OrdinalIgnoreCase) || !string.IsNullOrEmpty(uri.UserInfo) ||
+                !uri.AbsolutePath.StartsWith(patchRoot.AbsolutePath, StringComparison.Ordinal))
                 throw new InvalidDataException("Nem engedélyezett letöltési cím: " + uri);
             return uri;
         }

@@ -94,7 +94,7 @@ namespace Patcher.Source_files
                 bool refused = false;
                 // Holding the target open with FileShare.Read blocks replacement. The call must
                 // throw IOException and leave both files unchanged.
-                using (var lock1 = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var openTarget = new FileStream(target, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     try { FileDownloader.ReplaceDownloadedFile(source, target); }
                     catch (IOException) { refused = true; }

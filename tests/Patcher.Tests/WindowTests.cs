@@ -10,7 +10,7 @@ using Xunit;
 namespace Patcher.Tests
 {
     /// <summary>
-    /// The window's jobs: pages, enabled actions, the canvas's clicks and the language switch.
+    /// The window: pages, enabled actions, the canvas's clicks and the language switch.
     /// </summary>
     public class WindowTests
     {
