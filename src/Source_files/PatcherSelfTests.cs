@@ -158,7 +158,7 @@ namespace Patcher.Source_files {
                         form.Music.Toggle(); Assert(form.Music.Muted, "Mute failed."); form.Music.Toggle(); Assert(!form.Music.Muted && form.Music.Volume == 20, "Unmute lost volume.");
                     });
                     form.SetPreviewSnapshot(ServerStatusService.Parse(worlds));
-                    Patcher.Controls.HarborCanvas view = form.View;
+                    HarborCanvas view = form.View;
                     Check("player counter removed", delegate() { Assert(!view.Theme.Layout.ContainsKey("server") && view.Theme.Layout.ContainsKey("music_slider"), "Player counter remains."); });
                     Check("embedded artwork and layout", delegate() {
                         Assert(view.Theme.Background.Width == HarborTheme.DesignWidth && view.Theme.Background.Height == HarborTheme.DesignHeight, "Wrong skin canvas.");
